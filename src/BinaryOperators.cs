@@ -1,0 +1,268 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.InteropServices;
+
+public partial class BinaryOperators {
+    private readonly Dictionary<uint, BasicBlock> BlocksByOffset;
+    private readonly Module ContainingModule;
+    private readonly long BaseAddress;
+    private int Offset;
+    private Type DeclaringType;
+    private Stack<ValueBase> EvaluationStack;
+    private static readonly Dictionary<int, object> ResolvedTokens;
+    private static readonly Dictionary<MethodBase, DynamicMethod> dynamicMethodCache;
+    private List<Operand> PendingValues;
+    private List<MethodFrame> ValueSlots;
+    private Stack<MethodFrame> SlotStack;
+    private Stack<int> offsetStack;
+    private Exception PendingException;
+    private ExceptionHandler CurrentContext;
+    private List<IntPtr> NativePointers;
+
+    private void PushValue(Operand value) {
+        // Values are converted with AsPrimitive before being pushed, so the stack holds them in
+        // that form.
+        EvaluationStack.Push(value.AsPrimitive());
+    }
+
+    private Operand PopValue() {
+        return EvaluationStack.Pop();
+    }
+
+    private Operand PeekValue() {
+        return EvaluationStack.Peek();
+    }
+
+    private byte ReadByte() {
+	    // Every reader takes its value at BaseAddress + Offset and then moves Offset past it.
+	    // Callers therefore depend on the order of reads matching the encoded layout.
+	    IntPtr location = new IntPtr(BaseAddress + Offset);
+	    byte result = Marshal.ReadByte(location);
+	    Offset += 0 + 1;
+	    return result;
+	}
+	
+    private short ReadInt16() {
+        short result = Marshal.ReadInt16(new IntPtr(BaseAddress + Offset));
+        Offset += sizeof(short);
+        return result;
+    }
+
+    private int ReadInt32() {
+        IntPtr location = new IntPtr(BaseAddress + Offset);
+        int result = Marshal.ReadInt32(location);
+        Offset += sizeof(int);
+        return result;
+    }
+
+    private long ReadInt64() {
+        IntPtr location = new IntPtr(BaseAddress + Offset);
+        long result = Marshal.ReadInt64(location);
+        Offset += sizeof(long);
+        return result;
+    }
+
+    private float ReadSingle() {
+        // The four bytes are reinterpreted as a float bit pattern, not converted numerically.
+        int wordLength = ReadInt32();
+        return BitConverter.ToSingle(BitConverter.GetBytes(wordLength), 0);
+    }
+
+    private double ReadDouble() {
+        // The eight bytes are reinterpreted as a double bit pattern, in the same way as
+        // ReadSingle.
+        long doubleWord = ReadInt64();
+        return BitConverter.ToDouble(BitConverter.GetBytes(doubleWord), 0);
+    }
+
+
+    private void ExecuteBranches() {
+        // The fields must be read in this order because each read advances Offset: one flag byte,
+        // then four Int32 values, 17 bytes in all.
+        byte flag = ReadByte();
+        int start = ReadInt32();
+        int end = ReadInt32();
+        int handlerStart = ReadInt32();
+        int handlerEnd = ReadInt32();
+        MethodFrame methodHandle = null;
+        // A range with the same start and end is reused, so several handlers for one protected
+        // block all collect on a single frame.
+        for (int index = 0; index < ValueSlots.Count; ++index) {
+            MethodFrame value = ValueSlots[index];
+            if (value.aek() == start && value.ael() == end) {
+                methodHandle = value;
+                break;
+            }
+        }
+
+        if (methodHandle == null) {
+            bool inserted = false;
+            methodHandle = new MethodFrame(start, end);
+            // The new frame goes before the first existing frame it compares below, which keeps
+            // ValueSlots sorted. A frame that compares equal to existing ones goes after them, and
+            // an empty list simply receives it at the end.
+            for (int i = 0; i < ValueSlots.Count; i++) {
+                MethodFrame value = ValueSlots[i];
+                if (methodHandle.aem(value) < 0) {
+                    ValueSlots.Insert(i, methodHandle);
+                    inserted = true;
+                    break;
+                }
+            }
+
+            if (!inserted) {
+                ValueSlots.Add(methodHandle);
+            }
+        }
+
+        methodHandle.aen(flag, handlerStart, handlerEnd);
+    }
+
+    /// <summary>
+    /// Promotion rules: Empty or Object on either side gives Empty. UInt32 pairs only with Int32,
+    /// and UInt64 only with Int32 or Int64; any other partner gives Empty. Otherwise the widest
+    /// wins: Double, then Single, then Int64, else Int32. For example, Int32 with Single gives
+    /// Single, and UInt32 with Int64 gives Empty.
+    /// </summary>
+    private TypeCode MergeTypeCodes(Operand left, Operand right) {
+	    TypeCode typeCode = left.GetTypeCode();
+	    TypeCode b = right.GetTypeCode();
+	    if (typeCode == TypeCode.Empty || typeCode == TypeCode.Object)
+	        return TypeCode.Empty;
+	    if (b == TypeCode.Empty || b == TypeCode.Object)
+	        return TypeCode.Empty;
+	    if (typeCode == TypeCode.UInt32)
+	        return b == TypeCode.Int32 ? TypeCode.UInt32 : TypeCode.Empty;
+	    if (b == TypeCode.UInt32)
+	        return typeCode == TypeCode.Int32 ? TypeCode.UInt32 : TypeCode.Empty;
+	    if (typeCode == TypeCode.UInt64)
+	        return (b == TypeCode.Int32 || b == TypeCode.Int64) ? TypeCode.UInt64 : TypeCode.Empty;
+	    if (b == TypeCode.UInt64)
+	        return (typeCode == TypeCode.Int32 || typeCode == TypeCode.Int64) ? TypeCode.UInt64 : TypeCode.Empty;
+	    if (typeCode == TypeCode.Double || b == TypeCode.Double)
+	        return TypeCode.Double;
+	    if (typeCode == TypeCode.Single || b == TypeCode.Single)
+	        return TypeCode.Single;
+	    if (typeCode == TypeCode.Int64 || b == TypeCode.Int64)
+	        return TypeCode.Int64;
+	    return TypeCode.Int32;
+	}
+
+    /// <summary>
+    /// The merged type picks the branch; any pair MergeTypeCodes rejects falls through the switch
+    /// and ends in InvalidOperationException.
+    /// </summary>
+    private unsafe Operand ExecuteBinaryOperation(Operand left, Operand right, bool overflowCheck, bool isUnsigned) {
+        TypeCode typeCode = MergeTypeCodes(left, right);
+
+        switch (typeCode) {
+            case TypeCode.Int32: {
+                int num2;
+                if (isUnsigned) {
+                    uint num3 = left.ToUInt32();
+                    uint num4 = right.ToUInt32();
+                    if (!overflowCheck)
+                        num2 = (int)(num3 + num4);
+                    else
+                        num2 = (int)checked(num3 + num4);
+                } else {
+                    if (!overflowCheck)
+                        num2 = left.ToInt322() + right.ToInt322();
+                    else
+                        num2 = checked(left.ToInt322() + right.ToInt322());
+                }
+
+                return new Int32Value(num2);
+            }
+            case TypeCode.UInt32: {
+                int num2;
+                if (isUnsigned) {
+                    uint num3 = left.ToUInt32();
+                    uint num4 = right.ToUInt32();
+                    if (!overflowCheck)
+                        num2 = (int)(num3 + num4);
+                    else
+                        num2 = (int)checked(num3 + num4);
+                } else {
+                    if (!overflowCheck)
+                        num2 = left.ToInt322() + right.ToInt322();
+                    else
+                        num2 = checked(left.ToInt322() + right.ToInt322());
+                }
+
+                // In this branch exactly one operand has code UInt32, because its partner must be
+                // Int32. The result keeps that operand's pointer type, so the value cast to
+                // PointerValue is always the UInt32 one.
+                PointerValue methodHandle;
+                if (left.GetTypeCode() != typeCode)
+                    methodHandle = (PointerValue)right;
+                else
+                    methodHandle = (PointerValue)left;
+                object boxed = Pointer.Box(new IntPtr(num2).ToPointer(), methodHandle.GetClrType());
+                return new PointerValue(boxed, methodHandle.GetClrType());
+            }
+            case TypeCode.Int64: {
+                long num7;
+                if (isUnsigned) {
+                    ulong num5 = left.ToUInt64();
+                    ulong num6 = right.ToUInt64();
+                    if (!overflowCheck)
+                        num7 = (long)(num5 + num6);
+                    else
+                        num7 = (long)checked(num5 + num6);
+                } else {
+                    long num5 = left.ToInt642();
+                    long num6 = right.ToInt642();
+                    if (!overflowCheck)
+                        num7 = num5 + num6;
+                    else
+                        num7 = checked(num5 + num6);
+                }
+
+                return new Int64Value(num7);
+            }
+            case TypeCode.UInt64: {
+	            long num2;
+	            if (isUnsigned) {
+		            ulong num5 = left.ToUInt64();
+		            ulong num6 = right.ToUInt64();
+		            if (!overflowCheck)
+			            num2 = (long)(num5 + num6);
+		            else
+			            num2 = (long)checked(num5 + num6);
+	            } else {
+		            if (!overflowCheck)
+			            num2 = left.ToInt642() + right.ToInt642();
+		            else
+			            num2 = checked(left.ToInt642() + right.ToInt642());
+	            }
+
+	            // As in the UInt32 branch, the result takes the pointer type of whichever operand
+	            // has code UInt64.
+	            PointerValue p;
+	            if (left.GetTypeCode() != typeCode)
+		            p = (PointerValue)right;
+	            else
+		            p = (PointerValue)left;
+	            object boxed = Pointer.Box(new IntPtr(num2).ToPointer(), p.GetClrType());
+	            return new PointerValue(boxed, p.GetClrType());
+            }
+            case TypeCode.Single: {
+                // When isUnsigned is set, each operand is unwrapped before it is converted to
+                // float.
+                float first = (isUnsigned ? left.Unwrap() : left).EDED56E6();
+                float second = (isUnsigned ? right.Unwrap() : right).EDED56E6();
+                return new FloatValue(first + second);
+            }
+            case TypeCode.Double: {
+                double first = (isUnsigned ? left.Unwrap() : left).ToDouble();
+                double second = (isUnsigned ? right.Unwrap() : right).ToDouble();
+                return new DoubleValue(first + second);
+            }
+        }
+
+        throw new InvalidOperationException();
+    }
+}
