@@ -159,7 +159,7 @@ public partial class BinaryOperators
                 Operand first = isUnsigned ? left.Unwrap() : left;
                 Operand second = isUnsigned ? right.Unwrap() : right;
                 float product = first.ToSingle() * second.ToSingle();
-                return new DoubleValue(product);
+                return new FloatValue(product);
             }
             case TypeCode.Double:
             {

@@ -252,8 +252,8 @@ public partial class BinaryOperators {
             case TypeCode.Single: {
                 // When isUnsigned is set, each operand is unwrapped before it is converted to
                 // float.
-                float first = (isUnsigned ? left.Unwrap() : left).EDED56E6();
-                float second = (isUnsigned ? right.Unwrap() : right).EDED56E6();
+                float first = (isUnsigned ? left.Unwrap() : left).ToSingle();
+                float second = (isUnsigned ? right.Unwrap() : right).ToSingle();
                 return new FloatValue(first + second);
             }
             case TypeCode.Double: {
