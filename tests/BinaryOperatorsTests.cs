@@ -20,12 +20,12 @@ public class BinaryOperatorsTests
     public unsafe void LoadsTheRangeTableThenTheCode()
     {
         // An outer range, then a range nested in it with two handlers: 17 bytes an entry.
-        byte[] body = Convert.FromHexString(
+        byte[] body = Convert.FromHexString((
             "03000000" +
-            "00 00000000 20000000 20000000 30000000" .Replace(" ", "") +
-            "02 04000000 10000000 10000000 18000000" .Replace(" ", "") +
-            "00 04000000 10000000 18000000 1C000000" .Replace(" ", "") +
-            "1E2A");
+            "00 00000000 20000000 20000000 30000000" +
+            "02 04000000 10000000 10000000 18000000" +
+            "00 04000000 10000000 18000000 1C000000" +
+            "1E 2A").Replace(" ", ""));
         fixed (byte* code = body)
         {
             BinaryOperators interpreter = new BinaryOperators((IntPtr)code);
