@@ -96,7 +96,7 @@ public partial class BinaryOperators {
 
                 case 0xFE:
                     // Two-byte opcodes: the compares push int32 1 or 0. A pair Compare cannot order
-                    // gets a fallback that none of the tests below accepts, so it pushes 0.
+                    // gets a fallback that none of the conditions below accepts, so it pushes 0.
                     byte second = ReadByte();
                     right = PopValue();
                     Operand left = PopValue();
@@ -124,7 +124,7 @@ public partial class BinaryOperators {
     }
 
     /// <summary>
-    /// Pushes what ConvertTo gives as its CIL stack type: native ints as pointers, 64-bit values
+    /// Wraps what ConvertTo gives as its CIL stack type: native ints as pointers, 64-bit values
     /// as Int64Value, the rest as Int32Value.
     /// </summary>
     private static unsafe Operand Converted(object value) {
