@@ -53,8 +53,8 @@ public partial class BinaryOperators
           // Zero-extends instead of sign-extending: -1 gives 4294967295L, not -1L.
           return (long)unchecked((uint)intValue);
         case TypeCode.UInt64:
-          if (!asUnsigned) return checked((uint)intValue);
-          return unchecked((uint)intValue);
+          if (!asUnsigned) return (ulong)checked((uint)intValue);
+          return (ulong)unchecked((uint)intValue);
         case TypeCode.Double:
           if (!asUnsigned) return (double)intValue;
           // -1 gives 4294967295.0 here, against -1.0 on the signed path.

@@ -139,6 +139,7 @@ public class BinaryOperatorsTests
     [InlineData("1F 85 B3 2A", -123)] // conv.ovf.i1
     [InlineData("15 88 2A", -1)] // conv.ovf.u4.un keeps 0xFFFFFFFF
     [InlineData("15 85 2A", 4294967295L)] // conv.ovf.i8.un
+    [InlineData("15 89 2A", 4294967295L)] // conv.ovf.u8.un widens to 64 bits
     [InlineData("23 3333333333330F40 BA 2A", 3L)] // conv.ovf.u8 truncates 3.9
     public void ConvertsChecked(string code, object expected)
     {
