@@ -24,8 +24,8 @@ public partial class BinaryOperators
                 }
                 else
                 {
-                    int first = left.ToInt322();
-                    int second = right.ToInt322();
+                    int first = left.ToInt32();
+                    int second = right.ToInt32();
                     // In the signed form, checked subtraction throws only on signed overflow, such
                     // as int.MinValue - 1. Unchecked, that result wraps to int.MaxValue.
                     result = checkOverflow ? checked(first - second) : first - second;
@@ -43,8 +43,8 @@ public partial class BinaryOperators
                 }
                 else
                 {
-                    int first = left.ToInt322();
-                    int second = right.ToInt322();
+                    int first = left.ToInt32();
+                    int second = right.ToInt32();
                     result = checkOverflow ? checked(first - second) : first - second;
                 }
                 // The merged type code comes from whichever operand is a pointer, so the matching
@@ -68,8 +68,8 @@ public partial class BinaryOperators
                 }
                 else
                 {
-                    long first = left.ToInt642();
-                    long second = right.ToInt642();
+                    long first = left.ToInt64();
+                    long second = right.ToInt64();
                     result = checkOverflow ? checked(first - second) : first - second;
                 }
                 return new Int64Value(result);
@@ -85,8 +85,8 @@ public partial class BinaryOperators
                 }
                 else
                 {
-                    long first = left.ToInt642();
-                    long second = right.ToInt642();
+                    long first = left.ToInt64();
+                    long second = right.ToInt64();
                     result = checkOverflow ? checked(first - second) : first - second;
                 }
                 // Same holder rule as the 32-bit pointer case, with a 64-bit difference as the new
@@ -131,8 +131,8 @@ public partial class BinaryOperators
                 }
                 else
                 {
-                    int first = left.ToInt322();
-                    int second = right.ToInt322();
+                    int first = left.ToInt32();
+                    int second = right.ToInt32();
                     result = checkOverflow ? checked(first * second) : first * second;
                 }
                 return new Int32Value(result);
@@ -148,8 +148,8 @@ public partial class BinaryOperators
                 }
                 else
                 {
-                    long first = left.ToInt642();
-                    long second = right.ToInt642();
+                    long first = left.ToInt64();
+                    long second = right.ToInt64();
                     result = checkOverflow ? checked(first * second) : first * second;
                 }
                 return new Int64Value(result);
@@ -187,7 +187,7 @@ public partial class BinaryOperators
                 if (isUnsigned)
                     result = (int)(left.ToUInt32() / right.ToUInt32());
                 else
-                    result = left.ToInt322() / right.ToInt322();
+                    result = left.ToInt32() / right.ToInt32();
                 return new Int32Value(result);
             }
             case TypeCode.Int64:
@@ -196,7 +196,7 @@ public partial class BinaryOperators
                 if (isUnsigned)
                     result = (long)(left.ToUInt64() / right.ToUInt64());
                 else
-                    result = left.ToInt642() / right.ToInt642();
+                    result = left.ToInt64() / right.ToInt64();
                 return new Int64Value(result);
             }
             case TypeCode.Single:
@@ -227,11 +227,11 @@ public partial class BinaryOperators
             case TypeCode.Int32:
                 if (isUnsigned)
                     return new Int32Value((int)(left.ToUInt32() % right.ToUInt32()));
-                return new Int32Value(left.ToInt322() % right.ToInt322());
+                return new Int32Value(left.ToInt32() % right.ToInt32());
             case TypeCode.Int64:
                 if (isUnsigned)
                     return new Int64Value((long)(left.ToUInt64() % right.ToUInt64()));
-                return new Int64Value(left.ToInt642() % right.ToInt642());
+                return new Int64Value(left.ToInt64() % right.ToInt64());
             default:
                 throw new InvalidOperationException();
         }
@@ -244,9 +244,9 @@ public partial class BinaryOperators
             case TypeCode.Int32:
                 // Exclusive-or is the same for signed and unsigned bits, so it takes no unsigned
                 // flag.
-                return new Int32Value(left.ToInt322() ^ right.ToInt322());
+                return new Int32Value(left.ToInt32() ^ right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() ^ right.ToInt642());
+                return new Int64Value(left.ToInt64() ^ right.ToInt64());
             case TypeCode.Single:
                 // Floating-point operands produce a constant result that depends on the process
                 // bitness: NaN in a 32-bit process and 0 otherwise. The operand values are

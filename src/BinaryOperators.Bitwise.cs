@@ -10,9 +10,9 @@ public partial class BinaryOperators
         switch (MergeTypeCodes(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() | right.ToInt322());
+                return new Int32Value(left.ToInt32() | right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() | right.ToInt642());
+                return new Int64Value(left.ToInt64() | right.ToInt64());
             case TypeCode.Single:
                 // Bitwise or on float operands yields no computed value: NaN when IntPtr.Size is 4
                 // (a 32-bit process), otherwise 0, whatever the operands hold.
@@ -32,9 +32,9 @@ public partial class BinaryOperators
         switch (MergeTypeCodes(left, right))
         {
             case TypeCode.Int32:
-                return new Int32Value(left.ToInt322() & right.ToInt322());
+                return new Int32Value(left.ToInt32() & right.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(left.ToInt642() & right.ToInt642());
+                return new Int64Value(left.ToInt64() & right.ToInt64());
             case TypeCode.Single:
                 // Float operands give NaN in a 32-bit process and 0 otherwise; the operand values
                 // are never read.
@@ -91,13 +91,13 @@ public partial class BinaryOperators
             // With isUnsigned, -1 becomes 0xFFFFFFFFFFFFFFFF and compares greater than 1.
             result = isUnsigned
                 ? left.ToUInt64().CompareTo(right.ToUInt64())
-                : left.ToInt642().CompareTo(right.ToInt642());
+                : left.ToInt64().CompareTo(right.ToInt64());
         }
         else if (leftType == TypeCode.Int32 || rightType == TypeCode.Int32)
         {
             result = isUnsigned
                 ? left.ToUInt32().CompareTo(right.ToUInt32())
-                : left.ToInt322().CompareTo(right.ToInt322());
+                : left.ToInt32().CompareTo(right.ToInt32());
         }
 
         // CompareTo only promises a sign, so the result is clamped to exactly -1 or 1.
@@ -122,9 +122,9 @@ public partial class BinaryOperators
         switch (operand.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new Int32Value(~operand.ToInt322());
+                return new Int32Value(~operand.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(~operand.ToInt642());
+                return new Int64Value(~operand.ToInt64());
             default:
                 throw new InvalidOperationException();
         }
@@ -138,9 +138,9 @@ public partial class BinaryOperators
         switch (operand.GetTypeCode())
         {
             case TypeCode.Int32:
-                return new Int32Value(-operand.ToInt322());
+                return new Int32Value(-operand.ToInt32());
             case TypeCode.Int64:
-                return new Int64Value(-operand.ToInt642());
+                return new Int64Value(-operand.ToInt64());
             case TypeCode.Single:
                 return new FloatValue(-operand.ToSingle());
             case TypeCode.Double:
@@ -162,17 +162,17 @@ public partial class BinaryOperators
                 {
                     // Logical shift: shifting in zero bits, e.g. -8 (0xFFFFFFF8) >> 1 gives
                     // 0x7FFFFFFC, where the arithmetic shift below gives -4.
-                    return new Int32Value((int)(value.ToUInt32() >> (shift.ToInt322() & 31)));
+                    return new Int32Value((int)(value.ToUInt32() >> (shift.ToInt32() & 31)));
                 }
-                return new Int32Value(value.ToInt322() >> (shift.ToInt322() & 31));
+                return new Int32Value(value.ToInt32() >> (shift.ToInt32() & 31));
             case TypeCode.Int64:
                 if (isUnsigned)
                 {
                     // The 64-bit shift count is masked with 63, so a shift by 64 leaves the value
                     // unchanged.
-                    return new Int64Value((long)(value.ToUInt64() >> (shift.ToInt322() & 63)));
+                    return new Int64Value((long)(value.ToUInt64() >> (shift.ToInt32() & 63)));
                 }
-                return new Int64Value(value.ToInt642() >> (shift.ToInt322() & 63));
+                return new Int64Value(value.ToInt64() >> (shift.ToInt32() & 63));
             default:
                 throw new InvalidOperationException();
         }
@@ -188,9 +188,9 @@ public partial class BinaryOperators
             case TypeCode.Int32:
                 // Masking with 31 wraps the count, so a shift by 33 acts as a shift by 1; bits
                 // moved past bit 31 are lost without an overflow check.
-                return new Int32Value(value.ToInt322() << (shift.ToInt322() & 31));
+                return new Int32Value(value.ToInt32() << (shift.ToInt32() & 31));
             case TypeCode.Int64:
-                return new Int64Value(value.ToInt642() << (shift.ToInt322() & 63));
+                return new Int64Value(value.ToInt64() << (shift.ToInt32() & 63));
             default:
                 throw new InvalidOperationException();
         }

@@ -107,10 +107,10 @@ public partial class BinaryOperators
     public override short ToInt16() {
       return (short)longValue;
     }
-    public override int ToInt322() {
+    public override int ToInt32() {
       return (int)longValue;
     }
-    public override long ToInt642() {
+    public override long ToInt64() {
       return longValue;
     }
     public override ushort ToUInt16() {
@@ -226,10 +226,10 @@ public partial class BinaryOperators
     public override short ToInt16() {
       return (short)floatValue;
     }
-    public override int ToInt322() {
+    public override int ToInt32() {
       return (int)floatValue;
     }
-    public override long ToInt642() {
+    public override long ToInt64() {
       return (long)floatValue;
     }
     public override char ToChar() {
@@ -338,10 +338,10 @@ public partial class BinaryOperators
     public override short ToInt16() {
       return (short)doubleValue;
     }
-    public override int ToInt322() {
+    public override int ToInt32() {
       return (int)doubleValue;
     }
-    public override long ToInt642() {
+    public override long ToInt64() {
       return (long)doubleValue;
     }
     public override char ToChar() {

@@ -61,8 +61,8 @@ public partial class BinaryOperators {
 
                 case 0x67: PushValue(new Int32Value(PopValue().ToSByte())); break; // conv.i1
                 case 0x68: PushValue(new Int32Value(PopValue().ToInt16())); break; // conv.i2
-                case 0x69: PushValue(new Int32Value(PopValue().ToInt322())); break; // conv.i4
-                case 0x6A: PushValue(new Int64Value(PopValue().ToInt642())); break; // conv.i8
+                case 0x69: PushValue(new Int32Value(PopValue().ToInt32())); break; // conv.i4
+                case 0x6A: PushValue(new Int64Value(PopValue().ToInt64())); break; // conv.i8
                 case 0x6B: PushValue(new FloatValue(PopValue().ToSingle())); break; // conv.r4
                 case 0x6C: PushValue(new DoubleValue(PopValue().ToDouble())); break; // conv.r8
                 case 0x6D: PushValue(new Int32Value((int)PopValue().ToUInt32())); break; // conv.u4

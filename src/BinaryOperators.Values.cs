@@ -22,8 +22,8 @@ public partial class BinaryOperators
     public abstract byte ToByte();
     public abstract sbyte ToSByte();
     public abstract short ToInt16();
-    public abstract int ToInt322();
-    public abstract long ToInt642();
+    public abstract int ToInt32();
+    public abstract long ToInt64();
     public abstract ushort ToUInt16();
     public abstract uint ToUInt32();
     public abstract ulong ToUInt64();
@@ -83,10 +83,10 @@ public partial class BinaryOperators
     public override short ToInt16() {
       return (short)intValue;
     }
-    public override int ToInt322() {
+    public override int ToInt32() {
       return intValue;
     }
-    public override long ToInt642() {
+    public override long ToInt64() {
       return intValue;
     }
     public override ushort ToUInt16() {
@@ -153,10 +153,10 @@ public partial class BinaryOperators
     public override short ToInt16() {
       return (short)ulongValue;
     }
-    public override int ToInt322() {
+    public override int ToInt32() {
       return (int)ulongValue;
     }
-    public override long ToInt642() {
+    public override long ToInt64() {
       return (long)ulongValue;
     }
     public override ushort ToUInt16() {
@@ -238,10 +238,10 @@ public partial class BinaryOperators
     public override short ToInt16() {
       return (short)ToUInt64();
     }
-    public override int ToInt322() {
+    public override int ToInt32() {
       return (int)ToUInt64();
     }
-    public override long ToInt642() {
+    public override long ToInt64() {
       return (long)ToUInt64();
     }
     public override ushort ToUInt16() {

@@ -169,9 +169,9 @@ public partial class BinaryOperators {
                         num2 = (int)checked(num3 + num4);
                 } else {
                     if (!overflowCheck)
-                        num2 = left.ToInt322() + right.ToInt322();
+                        num2 = left.ToInt32() + right.ToInt32();
                     else
-                        num2 = checked(left.ToInt322() + right.ToInt322());
+                        num2 = checked(left.ToInt32() + right.ToInt32());
                 }
 
                 return new Int32Value(num2);
@@ -187,9 +187,9 @@ public partial class BinaryOperators {
                         num2 = (int)checked(num3 + num4);
                 } else {
                     if (!overflowCheck)
-                        num2 = left.ToInt322() + right.ToInt322();
+                        num2 = left.ToInt32() + right.ToInt32();
                     else
-                        num2 = checked(left.ToInt322() + right.ToInt322());
+                        num2 = checked(left.ToInt32() + right.ToInt32());
                 }
 
                 // In this branch exactly one operand has code UInt32, because its partner must be
@@ -213,8 +213,8 @@ public partial class BinaryOperators {
                     else
                         num7 = (long)checked(num5 + num6);
                 } else {
-                    long num5 = left.ToInt642();
-                    long num6 = right.ToInt642();
+                    long num5 = left.ToInt64();
+                    long num6 = right.ToInt64();
                     if (!overflowCheck)
                         num7 = num5 + num6;
                     else
@@ -234,9 +234,9 @@ public partial class BinaryOperators {
 			            num2 = (long)checked(num5 + num6);
 	            } else {
 		            if (!overflowCheck)
-			            num2 = left.ToInt642() + right.ToInt642();
+			            num2 = left.ToInt64() + right.ToInt64();
 		            else
-			            num2 = checked(left.ToInt642() + right.ToInt642());
+			            num2 = checked(left.ToInt64() + right.ToInt64());
 	            }
 
 	            // As in the UInt32 branch, the result takes the pointer type of whichever operand
