@@ -2,7 +2,8 @@ using System.Collections.Generic;
 
 public partial class BinaryOperators {
     /// <summary>
-    /// One protected range, from start to end, with the handlers that ExecuteBranches records on it.
+    /// One protected range, from start to end, with the handlers that ReadProtectedRange records on
+    /// it.
     /// </summary>
     private sealed class MethodFrame {
         private readonly int start;
@@ -14,15 +15,15 @@ public partial class BinaryOperators {
             this.end = end;
         }
 
-        public int aek() {
+        public int GetStart() {
             return start;
         }
 
-        public int ael() {
+        public int GetEnd() {
             return end;
         }
 
-        public void aen(byte flag, int handlerStart, int handlerEnd) {
+        public void AddHandler(byte flag, int handlerStart, int handlerEnd) {
             handlers.Add(new ExceptionHandler(flag, handlerStart, handlerEnd));
         }
 
@@ -30,7 +31,7 @@ public partial class BinaryOperators {
         /// Below zero when this range lies inside other, so that it is searched first; above zero
         /// when other lies inside this one; zero for ranges that do not nest.
         /// </summary>
-        public int aem(MethodFrame other) {
+        public int CompareNesting(MethodFrame other) {
             if (start >= other.start && end <= other.end)
                 return -1;
             if (other.start >= start && other.end <= end)

@@ -5,12 +5,12 @@ using System.Reflection;
 public partial class BinaryOperators {
     /// <summary>
     /// Takes the address of a body: an Int32 count of protected-range entries, the entries as
-    /// ExecuteBranches reads them, then the instructions.
+    /// ReadProtectedRange reads them, then the instructions.
     /// </summary>
     public BinaryOperators(IntPtr code) {
         BaseAddress = code.ToInt64();
         EvaluationStack = new Stack<ValueBase>();
-        ValueSlots = new List<MethodFrame>();
+        ProtectedRanges = new List<MethodFrame>();
     }
 
     /// <summary>
@@ -21,7 +21,7 @@ public partial class BinaryOperators {
     public unsafe object Run() {
         int count = ReadInt32();
         for (int i = 0; i < count; i++) {
-            ExecuteBranches();
+            ReadProtectedRange();
         }
 
         while (true) {

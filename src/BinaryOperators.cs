@@ -14,7 +14,7 @@ public partial class BinaryOperators {
     private static readonly Dictionary<int, object> ResolvedTokens;
     private static readonly Dictionary<MethodBase, DynamicMethod> dynamicMethodCache;
     private List<Operand> PendingValues;
-    private List<MethodFrame> ValueSlots;
+    private List<MethodFrame> ProtectedRanges;
     private Stack<MethodFrame> SlotStack;
     private Stack<int> offsetStack;
     private Exception PendingException;
@@ -78,7 +78,7 @@ public partial class BinaryOperators {
     }
 
 
-    private void ExecuteBranches() {
+    private void ReadProtectedRange() {
         // The fields must be read in this order because each read advances Offset: one flag byte,
         // then four Int32 values, 17 bytes in all.
         byte flag = ReadByte();
@@ -86,38 +86,38 @@ public partial class BinaryOperators {
         int end = ReadInt32();
         int handlerStart = ReadInt32();
         int handlerEnd = ReadInt32();
-        MethodFrame methodHandle = null;
+        MethodFrame range = null;
         // A range with the same start and end is reused, so several handlers for one protected
         // block all collect on a single frame.
-        for (int index = 0; index < ValueSlots.Count; ++index) {
-            MethodFrame value = ValueSlots[index];
-            if (value.aek() == start && value.ael() == end) {
-                methodHandle = value;
+        for (int index = 0; index < ProtectedRanges.Count; ++index) {
+            MethodFrame value = ProtectedRanges[index];
+            if (value.GetStart() == start && value.GetEnd() == end) {
+                range = value;
                 break;
             }
         }
 
-        if (methodHandle == null) {
+        if (range == null) {
             bool inserted = false;
-            methodHandle = new MethodFrame(start, end);
+            range = new MethodFrame(start, end);
             // The new frame goes before the first existing frame it compares below, which keeps
-            // ValueSlots sorted. A frame that compares equal to existing ones goes after them, and
-            // an empty list simply receives it at the end.
-            for (int i = 0; i < ValueSlots.Count; i++) {
-                MethodFrame value = ValueSlots[i];
-                if (methodHandle.aem(value) < 0) {
-                    ValueSlots.Insert(i, methodHandle);
+            // ProtectedRanges sorted. A frame that compares equal to existing ones goes after them,
+            // and an empty list simply receives it at the end.
+            for (int i = 0; i < ProtectedRanges.Count; i++) {
+                MethodFrame value = ProtectedRanges[i];
+                if (range.CompareNesting(value) < 0) {
+                    ProtectedRanges.Insert(i, range);
                     inserted = true;
                     break;
                 }
             }
 
             if (!inserted) {
-                ValueSlots.Add(methodHandle);
+                ProtectedRanges.Add(range);
             }
         }
 
-        methodHandle.aen(flag, handlerStart, handlerEnd);
+        range.AddHandler(flag, handlerStart, handlerEnd);
     }
 
     /// <summary>
@@ -195,13 +195,13 @@ public partial class BinaryOperators {
                 // In this branch exactly one operand has code UInt32, because its partner must be
                 // Int32. The result keeps that operand's pointer type, so the value cast to
                 // PointerValue is always the UInt32 one.
-                PointerValue methodHandle;
+                PointerValue holder;
                 if (left.GetTypeCode() != typeCode)
-                    methodHandle = (PointerValue)right;
+                    holder = (PointerValue)right;
                 else
-                    methodHandle = (PointerValue)left;
-                object boxed = Pointer.Box(new IntPtr(num2).ToPointer(), methodHandle.GetClrType());
-                return new PointerValue(boxed, methodHandle.GetClrType());
+                    holder = (PointerValue)left;
+                object boxed = Pointer.Box(new IntPtr(num2).ToPointer(), holder.GetClrType());
+                return new PointerValue(boxed, holder.GetClrType());
             }
             case TypeCode.Int64: {
                 long num7;
@@ -241,13 +241,13 @@ public partial class BinaryOperators {
 
 	            // As in the UInt32 branch, the result takes the pointer type of whichever operand
 	            // has code UInt64.
-	            PointerValue p;
+	            PointerValue holder;
 	            if (left.GetTypeCode() != typeCode)
-		            p = (PointerValue)right;
+		            holder = (PointerValue)right;
 	            else
-		            p = (PointerValue)left;
-	            object boxed = Pointer.Box(new IntPtr(num2).ToPointer(), p.GetClrType());
-	            return new PointerValue(boxed, p.GetClrType());
+		            holder = (PointerValue)left;
+	            object boxed = Pointer.Box(new IntPtr(num2).ToPointer(), holder.GetClrType());
+	            return new PointerValue(boxed, holder.GetClrType());
             }
             case TypeCode.Single: {
                 // When isUnsigned is set, each operand is unwrapped before it is converted to

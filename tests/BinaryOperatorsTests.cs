@@ -31,11 +31,11 @@ public class BinaryOperatorsTests
             BinaryOperators interpreter = new BinaryOperators((IntPtr)code);
             Assert.Equal(8, interpreter.Run());
             IList frames = (IList)typeof(BinaryOperators)
-                .GetField("ValueSlots", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(interpreter);
+                .GetField("ProtectedRanges", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(interpreter);
             Assert.Equal(2, frames.Count);
             // The nested range is searched first.
-            Assert.Equal(4, frames[0].GetType().GetMethod("aek").Invoke(frames[0], null));
-            Assert.Equal(0, frames[1].GetType().GetMethod("aek").Invoke(frames[1], null));
+            Assert.Equal(4, frames[0].GetType().GetMethod("GetStart").Invoke(frames[0], null));
+            Assert.Equal(0, frames[1].GetType().GetMethod("GetStart").Invoke(frames[1], null));
         }
     }
 
