@@ -37,9 +37,9 @@ public partial class BinaryOperators {
                 case 0x25: PushValue(PeekValue().Clone()); break; // dup
                 case 0x2A: return PopValue().GetValue(); // ret
 
-                case 0x58: right = PopValue(); PushValue(ExecuteBinaryOperation(PopValue(), right, false, false)); break; // add
-                case 0xD6: right = PopValue(); PushValue(ExecuteBinaryOperation(PopValue(), right, true, false)); break; // add.ovf
-                case 0xD7: right = PopValue(); PushValue(ExecuteBinaryOperation(PopValue(), right, true, true)); break; // add.ovf.un
+                case 0x58: right = PopValue(); PushValue(Add(PopValue(), right, false, false)); break; // add
+                case 0xD6: right = PopValue(); PushValue(Add(PopValue(), right, true, false)); break; // add.ovf
+                case 0xD7: right = PopValue(); PushValue(Add(PopValue(), right, true, true)); break; // add.ovf.un
                 case 0x59: right = PopValue(); PushValue(Subtract(PopValue(), right, false, false)); break; // sub
                 case 0xDA: right = PopValue(); PushValue(Subtract(PopValue(), right, true, false)); break; // sub.ovf
                 case 0xDB: right = PopValue(); PushValue(Subtract(PopValue(), right, true, true)); break; // sub.ovf.un

@@ -127,25 +127,25 @@ public partial class BinaryOperators {
     /// Single, and UInt32 with Int64 gives Empty.
     /// </summary>
     private TypeCode MergeTypeCodes(Operand left, Operand right) {
-	    TypeCode typeCode = left.GetTypeCode();
-	    TypeCode b = right.GetTypeCode();
-	    if (typeCode == TypeCode.Empty || typeCode == TypeCode.Object)
+	    TypeCode leftType = left.GetTypeCode();
+	    TypeCode rightType = right.GetTypeCode();
+	    if (leftType == TypeCode.Empty || leftType == TypeCode.Object)
 	        return TypeCode.Empty;
-	    if (b == TypeCode.Empty || b == TypeCode.Object)
+	    if (rightType == TypeCode.Empty || rightType == TypeCode.Object)
 	        return TypeCode.Empty;
-	    if (typeCode == TypeCode.UInt32)
-	        return b == TypeCode.Int32 ? TypeCode.UInt32 : TypeCode.Empty;
-	    if (b == TypeCode.UInt32)
-	        return typeCode == TypeCode.Int32 ? TypeCode.UInt32 : TypeCode.Empty;
-	    if (typeCode == TypeCode.UInt64)
-	        return (b == TypeCode.Int32 || b == TypeCode.Int64) ? TypeCode.UInt64 : TypeCode.Empty;
-	    if (b == TypeCode.UInt64)
-	        return (typeCode == TypeCode.Int32 || typeCode == TypeCode.Int64) ? TypeCode.UInt64 : TypeCode.Empty;
-	    if (typeCode == TypeCode.Double || b == TypeCode.Double)
+	    if (leftType == TypeCode.UInt32)
+	        return rightType == TypeCode.Int32 ? TypeCode.UInt32 : TypeCode.Empty;
+	    if (rightType == TypeCode.UInt32)
+	        return leftType == TypeCode.Int32 ? TypeCode.UInt32 : TypeCode.Empty;
+	    if (leftType == TypeCode.UInt64)
+	        return (rightType == TypeCode.Int32 || rightType == TypeCode.Int64) ? TypeCode.UInt64 : TypeCode.Empty;
+	    if (rightType == TypeCode.UInt64)
+	        return (leftType == TypeCode.Int32 || leftType == TypeCode.Int64) ? TypeCode.UInt64 : TypeCode.Empty;
+	    if (leftType == TypeCode.Double || rightType == TypeCode.Double)
 	        return TypeCode.Double;
-	    if (typeCode == TypeCode.Single || b == TypeCode.Single)
+	    if (leftType == TypeCode.Single || rightType == TypeCode.Single)
 	        return TypeCode.Single;
-	    if (typeCode == TypeCode.Int64 || b == TypeCode.Int64)
+	    if (leftType == TypeCode.Int64 || rightType == TypeCode.Int64)
 	        return TypeCode.Int64;
 	    return TypeCode.Int32;
 	}
@@ -154,42 +154,42 @@ public partial class BinaryOperators {
     /// The merged type picks the branch; any pair MergeTypeCodes rejects falls through the switch
     /// and ends in InvalidOperationException.
     /// </summary>
-    private unsafe Operand ExecuteBinaryOperation(Operand left, Operand right, bool overflowCheck, bool isUnsigned) {
+    private unsafe Operand Add(Operand left, Operand right, bool overflowCheck, bool isUnsigned) {
         TypeCode typeCode = MergeTypeCodes(left, right);
 
         switch (typeCode) {
             case TypeCode.Int32: {
-                int num2;
+                int result;
                 if (isUnsigned) {
-                    uint num3 = left.ToUInt32();
-                    uint num4 = right.ToUInt32();
+                    uint first = left.ToUInt32();
+                    uint second = right.ToUInt32();
                     if (!overflowCheck)
-                        num2 = (int)(num3 + num4);
+                        result = (int)(first + second);
                     else
-                        num2 = (int)checked(num3 + num4);
+                        result = (int)checked(first + second);
                 } else {
                     if (!overflowCheck)
-                        num2 = left.ToInt32() + right.ToInt32();
+                        result = left.ToInt32() + right.ToInt32();
                     else
-                        num2 = checked(left.ToInt32() + right.ToInt32());
+                        result = checked(left.ToInt32() + right.ToInt32());
                 }
 
-                return new Int32Value(num2);
+                return new Int32Value(result);
             }
             case TypeCode.UInt32: {
-                int num2;
+                int result;
                 if (isUnsigned) {
-                    uint num3 = left.ToUInt32();
-                    uint num4 = right.ToUInt32();
+                    uint first = left.ToUInt32();
+                    uint second = right.ToUInt32();
                     if (!overflowCheck)
-                        num2 = (int)(num3 + num4);
+                        result = (int)(first + second);
                     else
-                        num2 = (int)checked(num3 + num4);
+                        result = (int)checked(first + second);
                 } else {
                     if (!overflowCheck)
-                        num2 = left.ToInt32() + right.ToInt32();
+                        result = left.ToInt32() + right.ToInt32();
                     else
-                        num2 = checked(left.ToInt32() + right.ToInt32());
+                        result = checked(left.ToInt32() + right.ToInt32());
                 }
 
                 // In this branch exactly one operand has code UInt32, because its partner must be
@@ -200,43 +200,43 @@ public partial class BinaryOperators {
                     holder = (PointerValue)right;
                 else
                     holder = (PointerValue)left;
-                object boxed = Pointer.Box(new IntPtr(num2).ToPointer(), holder.GetClrType());
+                object boxed = Pointer.Box(new IntPtr(result).ToPointer(), holder.GetClrType());
                 return new PointerValue(boxed, holder.GetClrType());
             }
             case TypeCode.Int64: {
-                long num7;
+                long result;
                 if (isUnsigned) {
-                    ulong num5 = left.ToUInt64();
-                    ulong num6 = right.ToUInt64();
+                    ulong first = left.ToUInt64();
+                    ulong second = right.ToUInt64();
                     if (!overflowCheck)
-                        num7 = (long)(num5 + num6);
+                        result = (long)(first + second);
                     else
-                        num7 = (long)checked(num5 + num6);
+                        result = (long)checked(first + second);
                 } else {
-                    long num5 = left.ToInt64();
-                    long num6 = right.ToInt64();
+                    long first = left.ToInt64();
+                    long second = right.ToInt64();
                     if (!overflowCheck)
-                        num7 = num5 + num6;
+                        result = first + second;
                     else
-                        num7 = checked(num5 + num6);
+                        result = checked(first + second);
                 }
 
-                return new Int64Value(num7);
+                return new Int64Value(result);
             }
             case TypeCode.UInt64: {
-	            long num2;
+	            long result;
 	            if (isUnsigned) {
-		            ulong num5 = left.ToUInt64();
-		            ulong num6 = right.ToUInt64();
+		            ulong first = left.ToUInt64();
+		            ulong second = right.ToUInt64();
 		            if (!overflowCheck)
-			            num2 = (long)(num5 + num6);
+			            result = (long)(first + second);
 		            else
-			            num2 = (long)checked(num5 + num6);
+			            result = (long)checked(first + second);
 	            } else {
 		            if (!overflowCheck)
-			            num2 = left.ToInt64() + right.ToInt64();
+			            result = left.ToInt64() + right.ToInt64();
 		            else
-			            num2 = checked(left.ToInt64() + right.ToInt64());
+			            result = checked(left.ToInt64() + right.ToInt64());
 	            }
 
 	            // As in the UInt32 branch, the result takes the pointer type of whichever operand
@@ -246,7 +246,7 @@ public partial class BinaryOperators {
 		            holder = (PointerValue)right;
 	            else
 		            holder = (PointerValue)left;
-	            object boxed = Pointer.Box(new IntPtr(num2).ToPointer(), holder.GetClrType());
+	            object boxed = Pointer.Box(new IntPtr(result).ToPointer(), holder.GetClrType());
 	            return new PointerValue(boxed, holder.GetClrType());
             }
             case TypeCode.Single: {
