@@ -158,8 +158,7 @@ public partial class BinaryOperators
             {
                 Operand first = isUnsigned ? left.Unwrap() : left;
                 Operand second = isUnsigned ? right.Unwrap() : right;
-                float product = first.ToSingle() * second.ToSingle();
-                return new FloatValue(product);
+                return new FloatValue(first.ToSingle() * second.ToSingle());
             }
             case TypeCode.Double:
             {

@@ -38,9 +38,8 @@ public partial class BinaryOperators {
     private byte ReadByte() {
 	    // Every reader takes its value at BaseAddress + Offset and then moves Offset past it.
 	    // Callers therefore depend on the order of reads matching the encoded layout.
-	    IntPtr location = new IntPtr(BaseAddress + Offset);
-	    byte result = Marshal.ReadByte(location);
-	    Offset += 0 + 1;
+	    byte result = Marshal.ReadByte(new IntPtr(BaseAddress + Offset));
+	    Offset += sizeof(byte);
 	    return result;
 	}
 	
@@ -51,30 +50,26 @@ public partial class BinaryOperators {
     }
 
     private int ReadInt32() {
-        IntPtr location = new IntPtr(BaseAddress + Offset);
-        int result = Marshal.ReadInt32(location);
+        int result = Marshal.ReadInt32(new IntPtr(BaseAddress + Offset));
         Offset += sizeof(int);
         return result;
     }
 
     private long ReadInt64() {
-        IntPtr location = new IntPtr(BaseAddress + Offset);
-        long result = Marshal.ReadInt64(location);
+        long result = Marshal.ReadInt64(new IntPtr(BaseAddress + Offset));
         Offset += sizeof(long);
         return result;
     }
 
     private float ReadSingle() {
         // The four bytes are reinterpreted as a float bit pattern, not converted numerically.
-        int wordLength = ReadInt32();
-        return BitConverter.ToSingle(BitConverter.GetBytes(wordLength), 0);
+        return BitConverter.ToSingle(BitConverter.GetBytes(ReadInt32()), 0);
     }
 
     private double ReadDouble() {
         // The eight bytes are reinterpreted as a double bit pattern, in the same way as
         // ReadSingle.
-        long doubleWord = ReadInt64();
-        return BitConverter.ToDouble(BitConverter.GetBytes(doubleWord), 0);
+        return BitConverter.ToDouble(BitConverter.GetBytes(ReadInt64()), 0);
     }
 
 
